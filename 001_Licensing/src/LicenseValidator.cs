@@ -29,7 +29,7 @@ namespace Licensing
 
         private CryptedRegistry creg;
 
-        private static readonly AsymmetricKeyParameter pv = PrivateKeyFactory.CreateKey(Hex.Decode("<LICENSE_PRIVATE_KEY_HEX>"));
+        private static AsymmetricKeyParameter pv { get { return PrivateKeyFactory.CreateKey(Hex.Decode("<LICENSE_PRIVATE_KEY_HEX>")); } }
 
 
         public LicenseValidator(string appName, string privateKey)

@@ -292,7 +292,7 @@ namespace TraySoftPhone
         public static void Init()
         {
             Destroy();
-            if (_initialized = SIP_InitLib(_sipHandler, _public_channel, String.Empty, "sip:*:5070"))
+            if (_initialized = SIP_InitLib(_sipHandler, !_public_channel, String.Empty, "sip:*:5070"))
                 UpdateProperties();
         }
 
