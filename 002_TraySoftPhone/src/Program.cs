@@ -108,12 +108,15 @@ namespace TraySoftPhone
             _ui.Post(state => _icon.ShowBalloonTip(5000, title, text, ToolTipIcon.Info), null);
         }
 
+        /// <summary>
+        /// Ends the process rather than the message loop, which an open prompt's own loop would keep.
+        /// </summary>
         private static void Exit()
         {
             SIP.Unregister();
             SIP.Destroy();
             _icon.Visible = false;
-            Application.Exit();
+            Environment.Exit(0);
         }
     }
 }
