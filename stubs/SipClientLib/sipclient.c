@@ -141,14 +141,15 @@ static int execute(int (*function)(void *), void *arg)
     return result;
 }
 
-static const char *sip_url(char *buffer, size_t size, const char *user, const char *host)
+/* A SIP URI as it stands, a user or number at the domain, or a host. */
+static const char *sip_url(char *buffer, size_t size, const char *target, const char *at_domain)
 {
-    if (strncmp(host, "sip:", 4) == 0 || strncmp(host, "sips:", 5) == 0)
-        snprintf(buffer, size, "%s", host);
-    else if (user && !strchr(host, '@'))
-        snprintf(buffer, size, "sip:%s@%s", user, host);
+    if (strncmp(target, "sip:", 4) == 0 || strncmp(target, "sips:", 5) == 0)
+        snprintf(buffer, size, "%s", target);
+    else if (at_domain && !strchr(target, '@'))
+        snprintf(buffer, size, "sip:%s@%s", target, at_domain);
     else
-        snprintf(buffer, size, "sip:%s", host);
+        snprintf(buffer, size, "sip:%s", target);
     return buffer;
 }
 
@@ -162,7 +163,7 @@ static const char *from_header(char *buffer, size_t size, const char *display)
 static void apply_proxy(void)
 {
     char url[256];
-    nua_set_params(nua, NUTAG_PROXY(URL_STRING_MAKE(proxy[0] ? sip_url(url, sizeof url, NULL, proxy) : NULL)), TAG_END());
+    nua_set_params(nua, NUTAG_PROXY(URL_STRING_MAKE(proxy[0] ? sip_url(url, sizeof url, proxy, NULL) : NULL)), TAG_END());
 }
 
 /* The address that packets to the proxy leave from, for the SDP. */
@@ -447,7 +448,7 @@ static int do_register(void *arg)
     reg_tries = 0;
     snprintf(expiry, sizeof expiry, "%d", expires);
     set_state(REGISTERING);
-    nua_register(reg, NUTAG_REGISTRAR(URL_STRING_MAKE(sip_url(registrar, sizeof registrar, NULL, domain))),
+    nua_register(reg, NUTAG_REGISTRAR(URL_STRING_MAKE(sip_url(registrar, sizeof registrar, domain, NULL))),
                  NUTAG_M_USERNAME(user_id), SIPTAG_EXPIRES_STR(expiry), TAG_END());
     return 1;
 }
@@ -473,8 +474,7 @@ static int do_invite(void *arg)
     if (call)
         return 0;
     apply_proxy();
-    sip_url(peer_uri, sizeof peer_uri, request->target == remote_id ? remote_id : NULL,
-            request->target == remote_id ? domain : request->target);
+    sip_url(peer_uri, sizeof peer_uri, request->target, domain);
     call = nua_handle(nua, &call_tries, NUTAG_URL(peer_uri), SIPTAG_TO_STR(peer_uri),
                       SIPTAG_FROM_STR(from_header(from, sizeof from, request->display)), TAG_END());
     call_tries = incoming = connected = held = 0;
@@ -593,7 +593,7 @@ static void send_keep_alive(su_root_magic_t *magic, su_timer_t *timer, su_timer_
         return;
     apply_proxy();
     if (!keep_alive_handle)
-        keep_alive_handle = nua_handle(nua, &keep_alive_tries, NUTAG_URL(sip_url(url, sizeof url, NULL, proxy)), SIPTAG_TO_STR(url),
+        keep_alive_handle = nua_handle(nua, &keep_alive_tries, NUTAG_URL(sip_url(url, sizeof url, proxy, NULL)), SIPTAG_TO_STR(url),
                                        SIPTAG_FROM_STR(from_header(from, sizeof from, user_name)), TAG_END());
     keep_alive_tries = 0;
     nua_options(keep_alive_handle, TAG_END());
