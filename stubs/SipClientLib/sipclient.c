@@ -236,12 +236,17 @@ static void read_peer_sdp(sip_t const *sip)
             peer_dtmf_type = type;
 }
 
-static void finish(int byRemote, const char *reason)
+static void end_call(void)
 {
     call = NULL;
     connected = held = incoming = peer_port = 0;
-    emit(CALL_FINISHED, byRemote, reason);
     set_state(IDLE);
+}
+
+static void finish(int byRemote, const char *reason)
+{
+    emit(CALL_FINISHED, byRemote, reason);
+    end_call();
 }
 
 /* Answers a 401 or 407 once per request with the account's user id and password. */
@@ -291,7 +296,7 @@ static void on_event(nua_event_t event, int status, char const *phrase, nua_t *u
             emit(ERROR, status, phrase);
         } else if (status >= 300) {
             emit(CALL_REJECTED, status, phrase);
-            finish(0, phrase);
+            end_call();
         }
         break;
     case nua_r_message:
@@ -383,6 +388,7 @@ int SIP_InitLib(sip_callback handler, int privateChannel, const wchar16 *logPath
     if (!domain)
         domain = strdup(""), proxy = strdup(""), remote_id = strdup(""), user_id = strdup(""),
         user_name = strdup(""), password = strdup(""), user_info = strdup("");
+    free(interface_url);
     interface_url = u8dup(iface);
     su_init();
     sem_init(&ready, 0, 0);
