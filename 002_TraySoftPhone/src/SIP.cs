@@ -262,6 +262,7 @@ namespace TraySoftPhone
         {
             SIP_SetupSIPAccount(_domain, _proxy, _remote_id, _user_id, _display_name, _user_info);
             SIP_SetPassword(_password);
+            SIP_SetDtmfType(_dtmf_type);
             SIP_SetPreferredCodec(_preffered_codec);
             SIP_SetExpires(_expires);
             SIP_SetKeepAliveFlag(_keep_alive);
