@@ -1,6 +1,6 @@
 # make test: builds both parts and the native stub, then runs all tests under Mono.
 # make run: starts the program (under xvfb-run with a tray when there is no display).
-OUT = 002_TraySoftPhone/bin/Release/net48
+OUT = TraySoftPhone/bin/Release/net48
 TEST_OUT = tests/bin/Release/net48
 XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
 

@@ -1,6 +1,6 @@
 /*
  * stubs/SipClientLib: a small working replacement of the native SipClientLib.dll that
- * 002_TraySoftPhone/src/SIP.cs calls. It does the SIP work over UDP through Sofia-SIP's
+ * TraySoftPhone/src/SIP.cs calls. It does the SIP work over UDP through Sofia-SIP's
  * nua user agent, which runs in its own thread; every call from the program is executed
  * in that thread. Sound devices, video and SOCKS are plain stand-ins (standins.c).
  */
