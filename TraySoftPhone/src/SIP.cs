@@ -119,12 +119,12 @@ namespace TraySoftPhone
                 // string is passed as the first argument and wzParam as the second.
                 case SIP_CALLBACK.CALL_INCOMINGCALL:
                     if (OnCallIncoming != null)
-                        OnCallIncoming(Marshal.PtrToStringUni(new IntPtr((long)dwParam)), wzString);
+                        OnCallIncoming(Marshal.PtrToStringUni(new IntPtr(dwParam)), wzString);
                     break;
                 // Any nonzero dwParam is reported as true.
                 case SIP_CALLBACK.CALL_FINISHED:
                     if (OnCallFinished != null)
-                        OnCallFinished((uint)dwParam != 0, wzString);
+                        OnCallFinished(dwParam != 0, wzString);
                     break;
                 case SIP_CALLBACK.ERROR:
                     if (OnError != null)
