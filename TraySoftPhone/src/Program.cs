@@ -8,7 +8,7 @@ using Licensing;
 namespace TraySoftPhone
 {
     /// <summary>
-    /// The program's start: the licence gate, then the tray icon whose menu reaches the phone's jobs.
+    /// The program's start: the licence gate, then the tray icon whose menu offers the phone's calls, messages and settings.
     /// </summary>
     public static class Program
     {
